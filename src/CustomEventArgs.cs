@@ -1,0 +1,17 @@
+using System;
+
+namespace HRUpdater
+{
+    /// <summary>
+    /// Event payload carrying one text message; no validation, null is stored as given.
+    /// </summary>
+    public class CustomEventArgs : EventArgs
+    {
+        public CustomEventArgs(string s)
+        {
+            Message = s;
+        }
+
+        public string Message { get; set; }
+    }
+}
