@@ -252,6 +252,7 @@ namespace HRUpdater
             catch (Exception)
             {
                 this.Close();
+                m_inUse = false;
                 return DEVICE_ERR_INTERNAL;
             }
             return DEVICE_SUCCESS;
@@ -299,7 +300,8 @@ namespace HRUpdater
                 Log.Print( "Closing connection" );
                 // SuppressFinalize on BaseStream is applied before disposal so the stream's
                 // finalizer does not run later on an already released port.
-                GC.SuppressFinalize( m_port.BaseStream );
+                if ( m_port.IsOpen )
+                    GC.SuppressFinalize( m_port.BaseStream );
                 m_port.DataReceived -= new SerialDataReceivedEventHandler( DataReceivedHandler );
 
                 try
@@ -638,6 +640,9 @@ namespace HRUpdater
                     outInteger = m_DataReceived[1];
                     break;
                 }
+
+                case CMD_FACTORY_MODE:
+                    break;
 
                 default:
                 {
@@ -1125,7 +1130,8 @@ namespace HRUpdater
                     m_port.DataReceived += new SerialDataReceivedEventHandler( DataReceivedHandler );
                 }
             }
-            // A closed port also returns DEVICE_SUCCESS.
+            else
+                return DEVICE_ERR_PORT_NOT_OPEN;
             return DEVICE_SUCCESS;
         }
 
@@ -1210,6 +1216,8 @@ namespace HRUpdater
                     m_port.DataReceived += new SerialDataReceivedEventHandler( DataReceivedHandler );
                 }
             }
+            else
+                return DEVICE_ERR_PORT_NOT_OPEN;
             return DEVICE_SUCCESS;
         }
 
