@@ -28,7 +28,7 @@ namespace HRUpdater
             ClientSize = new Size(560, 190);
             m_port.Items.AddRange(SerialPort.GetPortNames());
             m_buttons.Controls.Add(m_port);
-            AddButton("Connect", (sender, e) => RunJob(() => m_device.Connect(m_port.Text)));
+            AddButton("Connect", (sender, e) => { string portName = m_port.Text; RunJob(() => m_device.Connect(portName)); });
             AddButton("Back Up", (sender, e) => RunJob(m_device.BackUp));
             AddButton("Send File...", SendFile);
             AddButton("Restore", (sender, e) => RunJob(m_device.Restore));
