@@ -641,6 +641,7 @@ namespace HRUpdater
                     break;
                 }
 
+                case CMD_LEAVE_CHARGING_SCREEN:
                 case CMD_FACTORY_MODE:
                     break;
 
@@ -1087,13 +1088,14 @@ namespace HRUpdater
             if (m_port != null && m_port.IsOpen)
             {
                 FlushSerialInput();
+                StreamWriter sw = null;
                 try
                 {
                     // The handler is detached so HttpClient has the port's input to itself; the
                     // finally block reattaches it on every path.
                     m_port.DataReceived -= new SerialDataReceivedEventHandler( DataReceivedHandler );
 
-                    StreamWriter sw = new StreamWriter( local_file_name );
+                    sw = new StreamWriter( local_file_name );
 
                     HttpClient httpClient = new HttpClient( m_port,
                                                             new HttpClient.ProgressUpdate( HttpReceiveProgressHandler ),
@@ -1127,6 +1129,8 @@ namespace HRUpdater
                 }
                 finally
                 {
+                    if ( sw != null )
+                        sw.Close();
                     m_port.DataReceived += new SerialDataReceivedEventHandler( DataReceivedHandler );
                 }
             }

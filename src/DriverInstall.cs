@@ -59,6 +59,7 @@ namespace HRUpdater
 
                     object val = skey.GetValue("MatchingDeviceId");
                     object infpath = skey.GetValue("InfPath");
+                    skey.Close();
                     if (val != null && infpath != null)
                     {
                         if (val.ToString().StartsWith(@"usb\vid_27d9&pid_0002") || val.ToString().StartsWith(@"usb\vid_27d9&pid_0003"))
@@ -73,6 +74,7 @@ namespace HRUpdater
                         }
                     }
                 }
+                key.Close();
             }
 
             if (!driverExists)
@@ -223,6 +225,7 @@ namespace HRUpdater
 
                     object val = skey.GetValue("MatchingDeviceId");
                     object infpath = skey.GetValue("InfPath");
+                    skey.Close();
                     if (val != null && infpath != null)
                     {
                         if (val.ToString().StartsWith(@"usb\vid_27d9&pid_0001") || val.ToString().StartsWith(@"usb\vid_27d9&pid_0002"))
@@ -237,6 +240,7 @@ namespace HRUpdater
                         }
                     }
                 }
+                key.Close();
             }
             if (!driverExists2)
                 dresult3 = InstallDriver(sPath2, "STTub30.Device", unpacker, errorPopup, ref failReason1);
