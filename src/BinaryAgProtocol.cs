@@ -524,9 +524,8 @@ namespace HRUpdater
                     outInteger = Convert.ToInt32(m_DataReceived[2]);
                     break;
 
-                // SUB_CMD_BUS_PROTOCOL and CMD_VERSION_NUMBER are both 0x00, so this case handles
-                // version replies. Example: bytes 1, 2, 3 give 1*100000 + 2*1000 + 3 = 102003.
-                case SUB_CMD_BUS_PROTOCOL:
+                // Version replies. Example: bytes 1, 2, 3 give 1*100000 + 2*1000 + 3 = 102003.
+                case CMD_VERSION_NUMBER:
                 {
                     if (m_DataReceived.Length < 6)
                     {
@@ -662,7 +661,6 @@ namespace HRUpdater
             short chksum = 0;
             List<byte> data = new List<byte>();
 
-            chksum = 0;
             try
             {
                 data.Add(STX);
@@ -927,8 +925,7 @@ namespace HRUpdater
             // reduce the read timeout to 5 secs to speed up detection if device not in either mode
             m_TimeoutMSecs = 5000;
 
-            int command = CMD_FACTORY_MODE;
-            int ret = SendAndReceiveCommand( (byte)command, ref outValue, new byte[] { SUB_CMD_DFU_MODE } );
+            int ret = SendAndReceiveCommand( CMD_FACTORY_MODE, ref outValue, new byte[] { SUB_CMD_DFU_MODE } );
             m_TimeoutMSecs = save_timeout;
 
             return ret;
@@ -1001,10 +998,8 @@ namespace HRUpdater
         public int SetDataTransferMode( bool isOn )
         {
             int outValue = 0;
-            int inValue = CMD_SET_DATA_TRANSFER_MODE;
-            int ret;
             byte[] parameters = new byte[] { 0, (byte)(isOn ? 1 : 0) };
-            ret = SendAndReceiveCommand((byte)inValue, ref outValue, parameters);
+            int ret = SendAndReceiveCommand(CMD_SET_DATA_TRANSFER_MODE, ref outValue, parameters);
             if (ret < 0)
             {
                 return ret;
@@ -1065,8 +1060,7 @@ namespace HRUpdater
             int save_timeout = m_TimeoutMSecs;
             m_TimeoutMSecs = powerDownTimeout;
 
-            int commandToSend = CMD_FACTORY_MODE;
-            int ret = SendAndReceiveCommand( (byte)commandToSend, ref outBytes, new byte[ 1 ] { SUB_CMD_FILE_QUERY }, true );
+            int ret = SendAndReceiveCommand( CMD_FACTORY_MODE, ref outBytes, new byte[ 1 ] { SUB_CMD_FILE_QUERY }, true );
 
             m_TimeoutMSecs = save_timeout;   
             
