@@ -21,30 +21,30 @@ namespace HRUpdater
             progressReport(drivers + "/2 Drivers Installed \nInstalling Drivers - Please Wait");
 
             string tempPath = unpacker.TempPath;
-            string sPath2 = tempPath + Path.DirectorySeparatorChar + "Drivers" + Path.DirectorySeparatorChar + "CDC" + Path.DirectorySeparatorChar + "usb_cdc_ser.inf";
-            bool dresult2 = false;
-            bool dresult3 = false;
+            string infPath = tempPath + Path.DirectorySeparatorChar + "Drivers" + Path.DirectorySeparatorChar + "CDC" + Path.DirectorySeparatorChar + "usb_cdc_ser.inf";
+            bool cdcInstalled = false;
+            bool stTubeInstalled = false;
             bool allSuccess = true;
-            string failReason1 = "";
-            string failReason2 = "";
+            string stTubeFailReason = "";
+            string cdcFailReason = "";
             // This holds the redirection state that Wow64RevertWow64FsRedirection needs later; it
             // is only reverted when disabling succeeded.
-            IntPtr oldVal = new System.IntPtr();
-            bool result;
+            IntPtr oldVal = IntPtr.Zero;
+            bool redirectionDisabled;
             try
             {
                 // With redirection disabled, a 32-bit process on 64-bit Windows sees the real
                 // System32, so it can run pnputil and read the inf folder. If the call throws (for
-                // example where it is unavailable), result stays false and nothing is reverted.
-                result = NativeMethods.Wow64DisableWow64FsRedirection(ref oldVal);
-                Log.Print("Wow64Fs Redirection disabled:\t" + result);
+                // example where it is unavailable), the flag stays false and nothing is reverted.
+                redirectionDisabled = NativeMethods.Wow64DisableWow64FsRedirection(ref oldVal);
+                Log.Print("Wow64Fs Redirection disabled:\t" + redirectionDisabled);
             }
             catch
             {
-                result = false;
+                redirectionDisabled = false;
             }
-            bool driverExists = false;
-            string existingDriver = "";
+            bool cdcDriverExists = false;
+            string existingCdcDriver = "";
             // Ports (COM & LPT) device class. An installed CDC driver for either listed product id
             // counts as present, but only if its inf file still exists under %windir%\inf.
             RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E978-E325-11CE-BFC1-08002BE10318}", false);
@@ -64,11 +64,11 @@ namespace HRUpdater
                     {
                         if (val.ToString().StartsWith(@"usb\vid_27d9&pid_0002") || val.ToString().StartsWith(@"usb\vid_27d9&pid_0003"))
                         {
-                            existingDriver = infpath.ToString();
-                            if (File.Exists(Environment.GetEnvironmentVariable("windir") + @"\inf\" + existingDriver))
+                            existingCdcDriver = infpath.ToString();
+                            if (File.Exists(Environment.GetEnvironmentVariable("windir") + @"\inf\" + existingCdcDriver))
                             {
-                                driverExists = true;
-                                dresult2 = true;
+                                cdcDriverExists = true;
+                                cdcInstalled = true;
                                 break;
                             }
                         }
@@ -77,14 +77,14 @@ namespace HRUpdater
                 key.Close();
             }
 
-            if (!driverExists)
-                dresult2 = InstallDriver(sPath2, "DriverInstall", unpacker, errorPopup, ref failReason2);
+            if (!cdcDriverExists)
+                cdcInstalled = InstallDriver(infPath, "DriverInstall", unpacker, errorPopup, ref cdcFailReason);
             else
             {
-                Log.Print("CDC Driver found in Registry (" + existingDriver + ")");
+                Log.Print("CDC Driver found in Registry (" + existingCdcDriver + ")");
             }
 
-            if (dresult2)
+            if (cdcInstalled)
             {
                 drivers++;
                 Log.Print("CDC Driver installed");
@@ -92,21 +92,21 @@ namespace HRUpdater
             else
             {
                 allSuccess = false;
-                Log.Print("CDC Driver install failed: " + failReason2);
+                Log.Print("CDC Driver install failed: " + cdcFailReason);
                 // Unlike the STtube failure, this one is shown through MessageBox directly rather
                 // than through errorPopup.
-                MessageBox.Show("CDC Driver install failed: " + failReason2);
+                MessageBox.Show("CDC Driver install failed: " + cdcFailReason);
             }
 
             progressReport(drivers + "/2 Drivers Installed \nInstalling Drivers - Please Wait");
 
-            // sPath2 is reused from here on for the STtube inf path.
-            sPath2 = tempPath + Path.DirectorySeparatorChar + "Drivers" + Path.DirectorySeparatorChar + "STtube" + Path.DirectorySeparatorChar + "STtube.inf";
+            // infPath is reused from here on for the STtube inf path.
+            infPath = tempPath + Path.DirectorySeparatorChar + "Drivers" + Path.DirectorySeparatorChar + "STtube" + Path.DirectorySeparatorChar + "STtube.inf";
             if (!ignoreDriverUninstallMode)
             {
                 // A package in the inf folder is treated as the upgrade driver only when its file
                 // size matches the bundled STtube.inf and it contains the device description text.
-                long fileLength = (new FileInfo(sPath2)).Length;
+                long fileLength = (new FileInfo(infPath)).Length;
                 string dir = "";
                 // Takes the first PATH entry ending in system32, and falls back to the system
                 // folder when there is none. The inf folder is its sibling.
@@ -121,74 +121,74 @@ namespace HRUpdater
                 }
                 if (dir == "")
                     dir = Environment.GetFolderPath(Environment.SpecialFolder.System);
-                string whereString = dir;
-                whereString += Path.DirectorySeparatorChar + "..";
-                whereString += Path.DirectorySeparatorChar + "inf";
+                string infFolder = dir;
+                infFolder += Path.DirectorySeparatorChar + "..";
+                infFolder += Path.DirectorySeparatorChar + "inf";
                 // The loop stops after the first matching package is handled, whichever uninstall
                 // method ran.
-                string[] files = Directory.GetFiles(whereString, @"oem*.inf");
-                foreach (string whereFile in files)
+                string[] files = Directory.GetFiles(infFolder, @"oem*.inf");
+                foreach (string infFile in files)
                 {
-                    long whereFileLength = (new FileInfo(whereFile)).Length;
-                    if (whereFileLength == fileLength)
+                    long infFileLength = (new FileInfo(infFile)).Length;
+                    if (infFileLength == fileLength)
                     {
-                        string contents = File.ReadAllText(whereFile);
+                        string contents = File.ReadAllText(infFile);
                         if (contents.Contains("Zalmelin HR4 in DFU Mode"))
                         {
-                            string pnpResult = devcon.UninstallDriver(whereFile);
+                            string pnpResult = devcon.UninstallDriver(infFile);
                             // An empty result from UninstallDriver is taken to mean pnputil was
                             // not available, so difxapi is tried next.
                             if (pnpResult == "")
                             {
                                 Log.Print("PnPUtil could not be found. Retrying with DriverPackageUninstall");
-                                int result2;
+                                int uninstallResult;
                                 try
                                 {
                                     // A return of 0 means success; an exception is mapped to -1 so
                                     // the rundll32 fallback runs.
-                                    result2 = NativeMethods.DriverPackageUninstall(whereFile, 32, IntPtr.Zero, out bool reboot);
+                                    uninstallResult = NativeMethods.DriverPackageUninstall(infFile, 32, IntPtr.Zero, out bool reboot);
                                 }
                                 catch (Exception ex)
                                 {
                                     Log.Print("Exception occured: " + ex.Message);
-                                    result2 = -1;
+                                    uninstallResult = -1;
                                 }
-                                if (result2 == 0)
+                                if (uninstallResult == 0)
                                 {
                                     Log.Print("DriverPackageUninstall Success");
                                     break;
                                 }
                                 else
                                 {
-                                    Log.Print("DriverPackageUninstall failed to delete driver. (" + result2 + ")");
+                                    Log.Print("DriverPackageUninstall failed to delete driver. (" + uninstallResult + ")");
                                     Log.Print("Trying InstallHinfSection DefaultUninstall");
                                     // This uninstalls using the bundled inf's DefaultUninstall
                                     // section, not the matched oem file.
-                                    string args = "/K rundll32 setupapi.dll,InstallHinfSection DefaultUninstall 128 " + sPath2 + " & exit";
+                                    string args = "/K rundll32 setupapi.dll,InstallHinfSection DefaultUninstall 128 " + infPath + " & exit";
                                     Log.Print("Running: " + args);
-                                    Process p2 = new System.Diagnostics.Process();
-                                    ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
-                                    info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                                    Process process = new Process();
+                                    ProcessStartInfo info = new ProcessStartInfo();
+                                    info.WindowStyle = ProcessWindowStyle.Hidden;
                                     info.RedirectStandardOutput = true;
                                     info.UseShellExecute = false;
                                     info.Verb = "runas";
                                     info.FileName = "cmd.exe";
                                     info.Arguments = args;
                                     info.CreateNoWindow = true;
-                                    p2.StartInfo = info;
-                                    p2.Start();
+                                    process.StartInfo = info;
+                                    process.Start();
                                     // Polls in 200 ms steps while pumping UI messages so the form
                                     // stays responsive. Standard output is read only after exit,
                                     // so a very large output could block the child.
-                                    while (!(p2.HasExited))
+                                    while (!(process.HasExited))
                                     {
                                         Application.DoEvents();
-                                        p2.WaitForExit(200);
+                                        process.WaitForExit(200);
                                     }
-                                    string ret = p2.StandardOutput.ReadToEnd();
+                                    string ret = process.StandardOutput.ReadToEnd();
                                     Log.Print(ret);
-                                    Log.Print("Exit Code: " + p2.ExitCode);
-                                    if (p2.ExitCode == 0)
+                                    Log.Print("Exit Code: " + process.ExitCode);
+                                    if (process.ExitCode == 0)
                                     {
                                         Log.Print("InstallHinfSection DefaultUninstall succeeded");
                                         break;
@@ -210,8 +210,8 @@ namespace HRUpdater
                 }
             }
 
-            bool driverExists2 = false;
-            string existingDriver2 = "";
+            bool stTubeDriverExists = false;
+            string existingStTubeDriver = "";
             // Universal Serial Bus controllers class, checked the same way as the CDC driver but
             // against different product ids.
             key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{36FC9E60-C465-11CF-8056-444553540000}", false);
@@ -230,11 +230,11 @@ namespace HRUpdater
                     {
                         if (val.ToString().StartsWith(@"usb\vid_27d9&pid_0001") || val.ToString().StartsWith(@"usb\vid_27d9&pid_0002"))
                         {
-                            existingDriver2 = infpath.ToString();
-                            if (File.Exists(Environment.GetEnvironmentVariable("windir") + @"\inf\" + existingDriver2))
+                            existingStTubeDriver = infpath.ToString();
+                            if (File.Exists(Environment.GetEnvironmentVariable("windir") + @"\inf\" + existingStTubeDriver))
                             {
-                                driverExists2 = true;
-                                dresult3 = true;
+                                stTubeDriverExists = true;
+                                stTubeInstalled = true;
                                 break;
                             }
                         }
@@ -242,14 +242,14 @@ namespace HRUpdater
                 }
                 key.Close();
             }
-            if (!driverExists2)
-                dresult3 = InstallDriver(sPath2, "STTub30.Device", unpacker, errorPopup, ref failReason1);
+            if (!stTubeDriverExists)
+                stTubeInstalled = InstallDriver(infPath, "STTub30.Device", unpacker, errorPopup, ref stTubeFailReason);
             else
             {
-                Log.Print("STtube Driver found in Registry (" + existingDriver2 + ")");
+                Log.Print("STtube Driver found in Registry (" + existingStTubeDriver + ")");
             }
 
-            if (dresult3)
+            if (stTubeInstalled)
             {
                 drivers++;
                 Log.Print("STtube Driver installed");
@@ -257,16 +257,16 @@ namespace HRUpdater
             else
             {
                 allSuccess = false;
-                Log.Print("STtube Driver install failed: " + failReason1);
-                errorPopup("STtube Driver install failed: " + failReason1);
+                Log.Print("STtube Driver install failed: " + stTubeFailReason);
+                errorPopup("STtube Driver install failed: " + stTubeFailReason);
             }
 
             // Redirection must be reverted before returning so the rest of the process sees normal
             // file system redirection.
-            if (result)
+            if (redirectionDisabled)
             {
-                bool rb = NativeMethods.Wow64RevertWow64FsRedirection(oldVal);
-                Log.Print("Wow64Fs Redirection reverted:\t" + rb);
+                bool reverted = NativeMethods.Wow64RevertWow64FsRedirection(oldVal);
+                Log.Print("Wow64Fs Redirection reverted:\t" + reverted);
             }
 
             progressReport(drivers + "/2 Drivers Installed" + "\n");
@@ -287,32 +287,32 @@ namespace HRUpdater
             try
             {
                 arg = "-a \"" + infPath + "\"";
-                Process p2 = new System.Diagnostics.Process();
-                ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
-                info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                Process process = new Process();
+                ProcessStartInfo info = new ProcessStartInfo();
+                info.WindowStyle = ProcessWindowStyle.Hidden;
                 info.RedirectStandardOutput = true;
                 info.UseShellExecute = false;
                 info.Verb = "runas";
                 info.FileName = "pnputil.exe";
                 info.Arguments = arg;
                 info.CreateNoWindow = true;
-                p2.StartInfo = info;
-                p2.Start();
-                while (!(p2.HasExited))
+                process.StartInfo = info;
+                process.Start();
+                while (!(process.HasExited))
                 {
                     Application.DoEvents();
-                    p2.WaitForExit(200);
+                    process.WaitForExit(200);
                 }
-                string ret = p2.StandardOutput.ReadToEnd();
+                string ret = process.StandardOutput.ReadToEnd();
                 Log.Print(ret);
-                Log.Print("Exit Code: " + p2.ExitCode);
+                Log.Print("Exit Code: " + process.ExitCode);
                 // Success is detected first from pnputil's English output text, then from the exit
                 // code. 0x103 is accepted as well, per the note beside it.
                 if (ret.IndexOf("added successfully") != -1)
                     retVal = true;
                 else
                 {
-                    if (p2.ExitCode == 0 || p2.ExitCode == 0x103) //0x103 means already installed
+                    if (process.ExitCode == 0 || process.ExitCode == 0x103) //0x103 means already installed
                         return true;
                     else
                     {
@@ -356,26 +356,26 @@ namespace HRUpdater
                         // the user and opens the parent of the driver folder for a manual install.
                         arg = @"/K rundll32 setupapi.dll,InstallHinfSection " + infSection + " 128 " + infPath + " & exit";
                         Log.Print("Running: " + arg);
-                        Process p2 = new System.Diagnostics.Process();
-                        ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
-                        info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                        Process process = new Process();
+                        ProcessStartInfo info = new ProcessStartInfo();
+                        info.WindowStyle = ProcessWindowStyle.Hidden;
                         info.RedirectStandardOutput = true;
                         info.UseShellExecute = false;
                         info.Verb = "runas";
                         info.FileName = "cmd.exe";
                         info.Arguments = arg;
                         info.CreateNoWindow = true;
-                        p2.StartInfo = info;
-                        p2.Start();
-                        while (!(p2.HasExited))
+                        process.StartInfo = info;
+                        process.Start();
+                        while (!(process.HasExited))
                         {
                             Application.DoEvents();
-                            p2.WaitForExit(200);
+                            process.WaitForExit(200);
                         }
-                        string ret = p2.StandardOutput.ReadToEnd();
+                        string ret = process.StandardOutput.ReadToEnd();
                         Log.Print(ret);
-                        Log.Print("Exit Code: " + p2.ExitCode);
-                        if (p2.ExitCode == 0)
+                        Log.Print("Exit Code: " + process.ExitCode);
+                        if (process.ExitCode == 0)
                             return true;
                         else
                         {
