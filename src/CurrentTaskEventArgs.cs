@@ -8,11 +8,11 @@ namespace HRUpdater
     /// </summary>
     public class CurrentTaskEventArgs : EventArgs
     {
-        public CurrentTaskEventArgs(string s, int per, int n)
+        public CurrentTaskEventArgs(string message, int percent, int taskNumber)
         {
-            Message = s;
-            Percent = per;
-            TaskNumber = n;
+            Message = message;
+            Percent = percent;
+            TaskNumber = taskNumber;
         }
 
         public string Message { get; set; }

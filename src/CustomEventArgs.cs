@@ -7,9 +7,9 @@ namespace HRUpdater
     /// </summary>
     public class CustomEventArgs : EventArgs
     {
-        public CustomEventArgs(string s)
+        public CustomEventArgs(string message)
         {
-            Message = s;
+            Message = message;
         }
 
         public string Message { get; set; }
